@@ -20,6 +20,13 @@ namespace DvergrAstrolabe
         GameDays,
     }
 
+    /// <summary>What the sea's clock follows. Vanilla = real-time speed whatever the clock rate; FollowClock = the game clock, as an unmodded game would.</summary>
+    public enum WaveSpeed
+    {
+        Vanilla,
+        FollowClock,
+    }
+
     /// <summary>Everything the config can express.</summary>
     public struct CycleInputs
     {
