@@ -127,3 +127,37 @@ public class EnvMan : MonoBehaviour
         net.SetNetTime(time);
     }
 }
+
+public class Terminal : MonoBehaviour
+{
+    private static readonly Dictionary<string, ConsoleEvent> Commands = new Dictionary<string, ConsoleEvent>();
+
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleEventArgs
+    {
+        public Terminal Context;
+    }
+
+    /// <summary>Creating one registers the command with the console.</summary>
+    public class ConsoleCommand
+    {
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
+        {
+            Commands[command] = action;
+        }
+    }
+
+    public void AddString(string text)
+    {
+        Console.WriteLine(text);
+    }
+
+    /// <summary>A line typed into the console: runs the command its first word names.</summary>
+    public void TryRunCommand(string text)
+    {
+        string name = text.Trim().Split(' ')[0];
+        if (Commands.TryGetValue(name, out ConsoleEvent action)) action(new ConsoleEventArgs { Context = this });
+        else AddString("unknown command: " + name);
+    }
+}
