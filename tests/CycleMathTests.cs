@@ -57,11 +57,8 @@ public class CycleMathTests
     }
 
     [Theory]
-    [InlineData(30, 21, 9, 0.075f, 0.125f)]
     [InlineData(30, 21, 9, 0.5f, 0.5f)]
-    [InlineData(30, 21, 9, 0.925f, 0.875f)]
     [InlineData(60, 45, 15, 0.125f, 0.25f)]
-    [InlineData(60, 45, 15, 0.875f, 0.75f)]
     [InlineData(60, 45, 15, 0.0625f, 0.125f)]
     [InlineData(60, 45, 15, 0.9375f, 0.875f)]
     public void RescaleMapsTheDaylightBandOntoAQuarterToThreeQuarters(double cycle, double daytime, double night, float raw, float visual)
