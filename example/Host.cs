@@ -20,14 +20,13 @@ public sealed class Host
         _plugin.AddComponent<AstrolabePlugin>();
     }
 
-    /// <summary>A world with its network clock in the given role, the environment and the console.</summary>
-    public ZNet LoadWorld(bool server = true, bool dedicated = false, int players = 1)
+    /// <summary>A world with one player, its network clock a listen server's or a client's, the environment and the console.</summary>
+    public ZNet LoadWorld(bool server = true)
     {
         _world = new GameObject();
         ZNet net = _world.AddComponent<ZNet>();
         net.m_isServer = server;
-        net.m_isDedicated = dedicated;
-        net.m_players = players;
+        net.m_players = 1;
         _world.AddComponent<EnvMan>();
         _terminal = _world.AddComponent<Terminal>();
         return net;

@@ -19,7 +19,6 @@ public class ZNet : MonoBehaviour
 
     private double m_netTime;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         instance = this;

@@ -12,13 +12,11 @@ namespace ServerSync
 
         public ConfigSync(string name)
         {
-            Name = name;
         }
 
         /// <summary>True while a server's values are being written into the entries.</summary>
         public static bool ProcessingServerUpdate { get; private set; }
 
-        public string Name { get; }
         public string DisplayName { get; set; }
         public string CurrentVersion { get; set; }
         public string MinimumRequiredVersion { get; set; }
