@@ -69,7 +69,7 @@ namespace DvergrAstrolabe
                 // Days are counted from sunrise, so at t before today's sunrise the target is
                 // still today's morning. Example L 1800, t 3800, sunrise 0.15: (3800-270)/1800 ->
                 // day 1, morning 3870.
-                int day = (int)((t - length * Cycle.Current.SunriseFraction) / length);
+                int day = (int)Math.Floor((t - length * Cycle.Current.SunriseFraction) / length);
                 double morning = Cycle.Current.MorningStartSeconds(length, day + 1);
                 SkipTime.SetValue(__instance, true);
                 SkipToTime.SetValue(__instance, morning);

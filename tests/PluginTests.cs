@@ -110,16 +110,18 @@ public class PluginTests : IDisposable
         Assert.Contains("sunrise, day 1 (host): night ran 0.30 real min (0.3 scheduled); daylight for the next 0.7 real min.", Log);
     }
 
-    [Fact]
-    public void SleepSkipsToTheSolvedSunriseInTwelveRealSeconds()
+    [Theory]
+    [InlineData(Hour, 3660, 1, 3600 + 450)]
+    [InlineData("", 6, 0, 270)]
+    public void SleepSkipsToTheSolvedSunriseInTwelveRealSeconds(string cycle, int start, int day, int morning)
     {
-        Host host = StartWorld(Verbose + Hour);
-        ZNet.instance.SetNetTime(3660);
+        Host host = StartWorld(Verbose + cycle);
+        ZNet.instance.SetNetTime(start);
         host.Step("sleep");
         Assert.InRange(UnityEngine.Time.realtimeSinceStartup, 11, 12);
-        Assert.Equal(3600 + 450, ZNet.instance.GetTimeSeconds(), 6);
-        Assert.Equal(3600 + 450, EnvMan.instance.GetMorningStartSec(1), 6);
-        Assert.Contains("sleep: skipping from 3660 to the sunrise of day 1 at 4050 game-s (390 game-s in 12 real s).", Log);
+        Assert.Equal(morning, ZNet.instance.GetTimeSeconds(), 6);
+        Assert.Equal(morning, EnvMan.instance.GetMorningStartSec(day), 6);
+        Assert.Contains($"sleep: skipping from {start} to the sunrise of day {day} at {morning} game-s ({morning - start} game-s in 12 real s).", Log);
     }
 
     [Theory]
