@@ -40,7 +40,7 @@ namespace DvergrAstrolabe
             steps = Math.Max(MinSteps, Math.Min(MaxSteps, steps));
 
             int firstOver = -1;
-            int lastOver = -1;
+            int lastUnder = -1;
             // Starting at negative infinity means the first sample can never fail the monotonic
             // check.
             float previous = float.NegativeInfinity;
@@ -72,10 +72,10 @@ namespace DvergrAstrolabe
                 // Once firstOver is set it never changes. Because the values only rise, it marks
                 // the first sample at or past sunrise.
                 if (firstOver < 0 && value >= DayBeginsAt - Tolerance) firstOver = i;
-                // lastOver keeps moving forward while values stay at or under 0.75, which leaves
+                // lastUnder keeps moving forward while values stay at or under 0.75, which leaves
                 // it on the last such sample. Example: with steps 1000 and sunset at raw 0.85,
-                // lastOver is 850.
-                if (value <= DayEndsAt + Tolerance) lastOver = i;
+                // lastUnder is 850.
+                if (value <= DayEndsAt + Tolerance) lastUnder = i;
             }
 
             if (firstOver < 0)
@@ -84,14 +84,14 @@ namespace DvergrAstrolabe
                 return false;
             }
 
-            if (lastOver < 0)
+            if (lastUnder < 0)
             {
                 failure = "RescaleDayFraction starts above 0.75, so the game would never count day";
                 return false;
             }
 
             sunriseFraction = (double)firstOver / steps;
-            sunsetFraction = (double)lastOver / steps;
+            sunsetFraction = (double)lastUnder / steps;
 
             // With the vanilla positions, sunrise is 0.15 and sunset is 0.85, so the daylight
             // share is 0.70.

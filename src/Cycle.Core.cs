@@ -306,7 +306,7 @@ namespace DvergrAstrolabe
                 return;
             }
 
-            double risen; double settedSun;
+            double sunrise; double sunset;
             try
             {
                 // BandProbe samples the live curve and reports where it enters and leaves the
@@ -314,7 +314,7 @@ namespace DvergrAstrolabe
                 bool found = BandProbe.Find(delegate(float raw) {
                     InvokeArgs[0] = raw;
                     return (float)RescaleMethod.Invoke(env, InvokeArgs);
-                }, steps, out risen, out settedSun, out string why);
+                }, steps, out sunrise, out sunset, out string why);
                 if (!found)
                 {
                     SelfCheckError("sampling EnvMan.RescaleDayFraction failed: " + why);
@@ -333,16 +333,16 @@ namespace DvergrAstrolabe
             // Knees can only be located to one sample step; at 100 steps a difference up to about
             // 0.01 passes.
             double tolerance = 1.0 / steps + 1e-6;
-            if (Math.Abs(risen - Current.SunriseFraction) > tolerance || Math.Abs(settedSun - Current.SunsetFraction) > tolerance)
+            if (Math.Abs(sunrise - Current.SunriseFraction) > tolerance || Math.Abs(sunset - Current.SunsetFraction) > tolerance)
             {
-                SelfCheckError("EnvMan.RescaleDayFraction answers with sunrise at raw " + F(risen, "0.####") + " and sunset at " + F(settedSun, "0.####") + ", not the " + F(Current.SunriseFraction, "0.####") + " / " + F(Current.SunsetFraction, "0.####") + " Astrolabe set: another mod has patched it as well (Gamma of Night Lights' [Day night cycle] does). Turn that feature off; until then the time of day on this machine is that mod's, not this one's.");
+                SelfCheckError("EnvMan.RescaleDayFraction answers with sunrise at raw " + F(sunrise, "0.####") + " and sunset at " + F(sunset, "0.####") + ", not the " + F(Current.SunriseFraction, "0.####") + " / " + F(Current.SunsetFraction, "0.####") + " Astrolabe set: another mod has patched it as well (Gamma of Night Lights' [Day night cycle] does). Turn that feature off; until then the time of day on this machine is that mod's, not this one's.");
                 return;
             }
 
             // A passing check clears the remembered error, so a later identical failure is logged
             // again.
             _selfCheckLogged = null;
-            Log.Info($"self-check: EnvMan.RescaleDayFraction answers with sunrise at raw {F(risen, "0.####")} and sunset at {F(settedSun, "0.####")}, as set ({steps} samples); EnvMan.m_dayLengthSec = {env.m_dayLengthSec}.");
+            Log.Info($"self-check: EnvMan.RescaleDayFraction answers with sunrise at raw {F(sunrise, "0.####")} and sunset at {F(sunset, "0.####")}, as set ({steps} samples); EnvMan.m_dayLengthSec = {env.m_dayLengthSec}.");
         }
 
         private static void SelfCheckError(string message)

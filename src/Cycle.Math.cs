@@ -56,8 +56,8 @@ namespace DvergrAstrolabe
     public sealed class CycleSolution
     {
         /// <summary>The knees Rescale uses; the game's own float constants when the band is the vanilla one.</summary>
-        private readonly float _s;
-        private readonly float _e;
+        private readonly float _sunrise;
+        private readonly float _sunset;
         private readonly float _band;
         private readonly float _tail;
         internal CycleSolution(CycleInputs inputs, double cycle, double daytime, double night, bool adjusted, string note, double share, double requestedRate,
@@ -79,12 +79,12 @@ namespace DvergrAstrolabe
             // arithmetic; a conversion from double could differ in the last bit.
             if (IsVanillaBand)
             {
-                _s = 0.15f; _e = 0.85f; _band = 0.7f; _tail = 0.15f;
+                _sunrise = 0.15f; _sunset = 0.85f; _band = 0.7f; _tail = 0.15f;
             }
             else
             {
-                _s = (float)sunrise;
-                _e = (float)sunset;
+                _sunrise = (float)sunrise;
+                _sunset = (float)sunset;
                 _band = (float)(sunset - sunrise);
                 _tail = (float)(1.0 - sunset);
             }
@@ -163,19 +163,19 @@ namespace DvergrAstrolabe
         public float Rescale(float fraction)
         {
             // Knees can be 0.5 +- 0.5 x (daytime/cycle), never 0 or 1 because segments are at
-            // least 0.25 min, so _s and _tail stay positive.
-            if (fraction >= _s && fraction <= _e)
+            // least 0.25 min, so _sunrise and _tail stay positive.
+            if (fraction >= _sunrise && fraction <= _sunset)
             {
-                float mid = (fraction - _s) / _band;
+                float mid = (fraction - _sunrise) / _band;
                 return 0.25f + mid * 0.5f;
             }
             // Outside the band, below 0.5 means before sunrise and above it means after sunset.
             if (fraction < 0.5f)
             {
                 // Example vanilla: 0.075 -> 0.075 / 0.15 x 0.25 = 0.125.
-                return fraction / _s * 0.25f;
+                return fraction / _sunrise * 0.25f;
             }
-            float tail = (fraction - _e) / _tail;
+            float tail = (fraction - _sunset) / _tail;
             return 0.75f + tail * 0.25f;
         }
 
