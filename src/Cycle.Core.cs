@@ -101,8 +101,7 @@ namespace DvergrAstrolabe
             Segments.Forget();
 
             EnvMan env = EnvMan.instance;
-            bool active = Active;
-            if (!active)
+            if (!Active)
             {
                 string why = HasFailed ? "a patch failed, see the error above" : "Enabled = false";
                 Log.Always($"disabled ({reason}, {why}): vanilla on this machine - 1800-second day, 21 + 9 real minutes, 1x clock.");
@@ -298,7 +297,7 @@ namespace DvergrAstrolabe
             }
             // Samples are clamped to 100..10000: fewer would make the tolerance too loose, more
             // would cost too much on the main thread.
-            int steps = Math.Max(100, Math.Min(10000, AstrolabeConfig.SelfCheckSteps.Value));
+            int steps = Math.Max(BandProbe.MinSteps, Math.Min(BandProbe.MaxSteps, AstrolabeConfig.SelfCheckSteps.Value));
             if (RescaleMethod == null)
             {
                 // No such method on this game version; say so rather than calling some other mod's answer wrong.
@@ -374,15 +373,14 @@ namespace DvergrAstrolabe
 
             // Observe runs every frame whatever the logging setting; only the message depends on
             // VerboseLogging.
-            if (Segments.Observe(Current, t, UnityEngine.Time.realtimeSinceStartup, out SegmentLog.Crossing crossing) && AstrolabeConfig.VerboseLogging.Value)
+            if (Segments.Observe(Current, t, UnityEngine.Time.realtimeSinceStartup, out SegmentLog.Crossing c) && AstrolabeConfig.VerboseLogging.Value)
             {
-                SegmentLog.Crossing c = crossing;
                 // A sunrise ends a night, so the stretch just measured is the opposite of the new
                 // state.
-                string ranWas = c.SunUp ? "night" : "daylight";
+                string ended = c.SunUp ? "night" : "daylight";
                 // The first crossing after Forget has no start time, so no duration is given for
                 // it.
-                string ran = c.Measured ? $"{ranWas} ran {F(c.RanSeconds / 60.0, "0.00")} real min ({F(c.ScheduledSeconds / 60.0)} scheduled); " : "";
+                string ran = c.Measured ? $"{ended} ran {F(c.RanSeconds / 60.0, "0.00")} real min ({F(c.ScheduledSeconds / 60.0)} scheduled); " : "";
                 string next = c.SunUp ? $"daylight for the next {F(Current.DaytimeMinutes)} real min" : $"night for the next {F(Current.NightMinutes)} real min";
                 Log.Info($"{(c.SunUp ? "sunrise" : "sunset")}, day {c.Day} ({Side}): {ran}{next}.");
             }

@@ -292,10 +292,10 @@ namespace DvergrAstrolabe
 
             (double cycleOut, double daytimeOut, double nightOut, bool adjusted, string note) = inputs.Rule switch
             {
-                LengthRule.DaytimePlusNight => WrittenLengths(daytime, night, cycle, out string why1),
-                LengthRule.CycleMinusNight => CycleWithFixedNight(cycle, daytime, night, out string why2),
-                LengthRule.CycleMinusDaytime => CycleWithFixedDaytime(cycle, daytime, night, out string why3),
-                _ => FittedLengths(cycle, daytime, night, out string why4),
+                LengthRule.DaytimePlusNight => WrittenLengths(daytime, night, cycle, out _),
+                LengthRule.CycleMinusNight => CycleWithFixedNight(cycle, daytime, night, out _),
+                LengthRule.CycleMinusDaytime => CycleWithFixedDaytime(cycle, daytime, night, out _),
+                _ => FittedLengths(cycle, daytime, night, out _),
             };
 
             // cycleOut is at least 0.5 after every rule, so the division is safe; share lies
