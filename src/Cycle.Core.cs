@@ -5,7 +5,7 @@ using HarmonyLib;
 namespace DvergrAstrolabe
 {
     /// <summary>
-    /// Static hub between HarmonyPatches.cs and the pure CycleMath: it remembers the last solution, applies it to the engine, and detects another mod changing the day length or the day-fraction curve (each of them logged once).
+    /// Static hub between the Harmony patches and the pure CycleMath: it remembers the last solution, applies it to the engine, and detects another mod changing the day length or the day-fraction curve (each of them logged once).
     /// </summary>
     internal static class Cycle
     {
@@ -175,7 +175,7 @@ namespace DvergrAstrolabe
             }
         }
 
-        /// <summary>Central catch for a patch (HarmonyPatches.cs has one per patch): logged once, Astrolabe goes passive, the engine gets the scene's day length back.</summary>
+        /// <summary>Central catch for a patch, called from the patches' catch blocks: logged once, Astrolabe goes passive, the engine gets the scene's day length back.</summary>
         public static void Fail(string where, Exception ex)
         {
             // Only the first failure is recorded and logged; later ones would only repeat it.
@@ -356,7 +356,7 @@ namespace DvergrAstrolabe
 
         // ---- the clock, every frame --------------------------------------------------
 
-        /// <summary>ZNet.UpdateTimeOfDay: logs the first tick of each world and, with VerboseLogging, every sunrise and sunset with the real time the segment took.</summary>
+        /// <summary>ZNet.UpdateNetTime: logs the first tick of each world and, with VerboseLogging, every sunrise and sunset with the real time the segment took.</summary>
         public static void Tick(ZNet net)
         {
             double t = net.GetTimeSeconds();
